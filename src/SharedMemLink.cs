@@ -167,7 +167,7 @@ namespace Pr0Drone
             Port = (int)(ushort)((int)address[2] << 8 & 65280 | (int)address[3]);
             // 10 on Linux and 23 on Windows are the platform values of AF_INET6. Any other family
             // is read as a sockaddr_in IPv4 layout.
-            if ((NativeSocket.UnixMode && family == 10) || (!NativeSocket.UnixMode && family == 23))
+            if ((SharedMemNative.UnixMode && family == 10) || (!SharedMemNative.UnixMode && family == 23))
             {
                 // sockaddr_in6 layout: flow info at 4-7, the 16 address bytes at 8-23, and the
                 // scope id at 24-27, assembled little-endian here.
