@@ -347,6 +347,7 @@ namespace Pr0Drone
                             Array.Copy(buffer, 0, temp, 0, recv);
                             queue.Enqueue(temp);
                             packagesReceived++;
+                            connectionLost = false;
 
                             //Lower capacity of queue
                             if (queue.Count > maxQueueSize)
@@ -401,6 +402,7 @@ namespace Pr0Drone
                         else
                         {
                             packagesSent++;
+                            connectionLost = false;
                         }
                     }
                     if (lowLatency)
