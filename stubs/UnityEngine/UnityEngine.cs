@@ -101,13 +101,14 @@ namespace UnityEngine
         {
             hitInfo = default;
             bool hit = false;
-            Vector3 offset = this.transform.position;
+            Vector3[] vertices = this.sharedMesh.vertices;
             int[] triangles = this.sharedMesh.triangles;
             for(int i = 0; i + 2 < triangles.Length; i += 3)
             {
-                Vector3 a = this.sharedMesh.vertices[triangles[i]] + offset;
-                Vector3 edge1 = this.sharedMesh.vertices[triangles[i + 1]] + offset - a;
-                Vector3 edge2 = this.sharedMesh.vertices[triangles[i + 2]] + offset - a;
+                // The transform's offset moves the corner; the edges stay as they are.
+                Vector3 a = vertices[triangles[i]] + this.transform.position;
+                Vector3 edge1 = vertices[triangles[i + 1]] - vertices[triangles[i]];
+                Vector3 edge2 = vertices[triangles[i + 2]] - vertices[triangles[i]];
                 // Moller-Trumbore: solve origin + t * direction = a + u * edge1 + v * edge2.
                 Vector3 p = Vector3.Cross(ray.direction, edge2);
                 float determinant = Vector3.Dot(edge1, p);
@@ -164,9 +165,14 @@ namespace UnityEngine
 
         public static Vector3 zero => new Vector3(0, 0, 0);
 
-        public float magnitude => (float)Math.Sqrt(Dot(this, this));
-
-        public Vector3 normalized => this.magnitude > 1e-5f ? this * (1 / this.magnitude) : zero;
+        public Vector3 normalized
+        {
+            get
+            {
+                float magnitude = (float)Math.Sqrt(Dot(this, this));
+                return magnitude > 1e-5f ? this * (1 / magnitude) : zero;
+            }
+        }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
 
