@@ -210,9 +210,9 @@ namespace Pr0Drone
 
         public SharedMemLink()
         {
-            // Native scratch buffer for PtrToStructure in the staging methods. It is 1024 bytes,
-            // and the finalizer frees it.
-            dataPtr = Marshal.AllocHGlobal(1024);
+            // Native scratch buffer for PtrToStructure in the staging methods. It is bufSize bytes,
+            // as large as a received packet, and the finalizer frees it.
+            dataPtr = Marshal.AllocHGlobal(bufSize);
         }
 
         ~SharedMemLink()
@@ -346,7 +346,7 @@ namespace Pr0Drone
 
                             Array.Copy(buffer, 0, temp, 0, recv);
                             queue.Enqueue(temp);
-                            packagesReceived++;
+                            Interlocked.Increment(ref packagesReceived);
                             connectionLost = false;
 
                             //Lower capacity of queue
@@ -401,7 +401,7 @@ namespace Pr0Drone
                         }
                         else
                         {
-                            packagesSent++;
+                            Interlocked.Increment(ref packagesSent);
                             connectionLost = false;
                         }
                     }
@@ -565,8 +565,7 @@ namespace Pr0Drone
         /// </summary>
         public int GetPackagesReceived()
         {
-            int val = packagesReceived;
-            packagesReceived = 0;
+            int val = Interlocked.Exchange(ref packagesReceived, 0);
             return val;
         }
 
@@ -576,8 +575,7 @@ namespace Pr0Drone
         /// </summary>
         public int GetPackagesSent()
         {
-            int val = packagesSent;
-            packagesSent = 0;
+            int val = Interlocked.Exchange(ref packagesSent, 0);
             return val;
         }
 

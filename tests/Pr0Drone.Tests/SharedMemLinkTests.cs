@@ -16,6 +16,13 @@ namespace Pr0Drone.Tests
             public double Altitude;
         }
 
+        [StructLayout(LayoutKind.Sequential)]
+        struct Frame
+        {
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8000)]
+            public byte[] Pixels;
+        }
+
         /// <summary>
         /// Runs test with a sender and a receiver on a region of its own (a region outlives its
         /// process, so the name holds this run's), then disconnects both, whose threads would
@@ -63,7 +70,17 @@ namespace Pr0Drone.Tests
             var filled = new Telemetry();
             receiver.FillPacketFromStagedData(ref filled);
             Assert.Equal(sent, filled);
-        });
+
+            // A packet bigger than a kilobyte goes through the same native scratch buffer.
+            var frame = new Frame { Pixels = new byte[8000] };
+            frame.Pixels[7999] = 5;
+            Assert.True(sender.SendAsync((object)frame));
+            Assert.True(Eventually(receiver.StageNextData));
+            Assert.Equal(frame.Pixels, receiver.GetPacketFromStagedData<Frame>().Pixels);
+            var filledFrame = new Frame();
+            receiver.FillPacketFromStagedData(ref filledFrame);
+            Assert.Equal(frame.Pixels, filledFrame.Pixels);
+        }, 16384);
 
         [Fact]
         public void BytesComeBackThroughFillByteArray() => WithLink("bytes", (sender, receiver) =>
