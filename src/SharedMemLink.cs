@@ -163,23 +163,23 @@ namespace Pr0Drone
             Buffer.BlockCopy(address, 0, NativeAddress, 0, address.Length);
             // Bytes 0-1 hold the address family in little-endian order, bytes 2-3 the port in
             // network (big-endian) order. For example, port bytes 0x1F, 0x90 give 8080.
-            var family = (short)((address[1] << 8 & 65280) | address[0]);
-            Port = (int)(ushort)((int)address[2] << 8 & 65280 | (int)address[3]);
+            var family = (short)(address[1] << 8 | address[0]);
+            Port = address[2] << 8 | address[3];
             // 10 on Linux and 23 on Windows are the platform values of AF_INET6. Any other family
             // is read as a sockaddr_in IPv4 layout.
             if ((SharedMemNative.UnixMode && family == 10) || (!SharedMemNative.UnixMode && family == 23))
             {
                 // sockaddr_in6 layout: flow info at 4-7, the 16 address bytes at 8-23, and the
                 // scope id at 24-27, assembled little-endian here.
-                uint num = (uint)((uint)address[27] << 24) + (uint)((uint)address[26] << 16) + (uint)((uint)address[25] << 8) + (uint)address[24];
-                var temp = new byte[16];
-                Buffer.BlockCopy(address, 8, temp, 0, 16);
-                Address = new IPAddress(temp, num);
+                uint scopeId = (uint)(address[27] << 24 | address[26] << 16 | address[25] << 8 | address[24]);
+                var addressBytes = new byte[16];
+                Buffer.BlockCopy(address, 8, addressBytes, 0, 16);
+                Address = new IPAddress(addressBytes, scopeId);
                 return;
             }
             // The four IPv4 bytes at 4-7 are packed so that IPAddress(long) reads them back in the
             // same order. For example, 127,0,0,1 gives 0x0100007F, which is 127.0.0.1.
-            long newAddress = (long)((uint)((uint)address[4] & byte.MaxValue | ((uint)address[5] << 8 & 65280U) | ((uint)address[6] << 16 & 16711680U) | (uint)address[7] << 24));
+            long newAddress = (uint)(address[4] | address[5] << 8 | address[6] << 16 | address[7] << 24);
             Address = new IPAddress(newAddress);
         }
     }
