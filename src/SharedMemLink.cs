@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using Debug = UnityEngine.Debug;
 using System.Net;
@@ -324,7 +323,6 @@ namespace Pr0Drone
         private void ReceiveThread()
         {
             byte[] buffer = new byte[bufSize];
-            byte[] result;
             bool read_loop = false;
             while (threadsRunning)
             {
@@ -342,17 +340,17 @@ namespace Pr0Drone
                             // Every queued packet is a full bufSize array whatever recv was, so
                             // stagedData.Length is 8192 once a packet is staged. The unused tail
                             // is zero.
-                            byte[] temp = new byte[bufSize];
+                            byte[] packet = new byte[bufSize];
 
-                            Array.Copy(buffer, 0, temp, 0, recv);
-                            queue.Enqueue(temp);
+                            Array.Copy(buffer, 0, packet, 0, recv);
+                            queue.Enqueue(packet);
                             Interlocked.Increment(ref packagesReceived);
                             connectionLost = false;
 
                             //Lower capacity of queue
                             if (queue.Count > maxQueueSize)
                             {
-                                queue.TryDequeue(out result);
+                                queue.TryDequeue(out _);
                             }
                         }
                         else
@@ -384,7 +382,7 @@ namespace Pr0Drone
 
         private void SendThread()
         {
-            byte[] temp = new byte[bufSize];
+            byte[] packet;
             while (threadsRunning)
             {
                 try
@@ -392,10 +390,10 @@ namespace Pr0Drone
 
                     while (queue.Count > 0 && threadsRunning)
                     {
-                        queue.TryDequeue(out temp);
+                        queue.TryDequeue(out packet);
                         // The whole array is written; a short write counts as a lost connection
                         // and the packet is not retried.
-                        if (SharedMemNative.SimITLMemWrite(sharedMemInstance, temp, temp.Length) < temp.Length)
+                        if (SharedMemNative.SimITLMemWrite(sharedMemInstance, packet, packet.Length) < packet.Length)
                         {
                             connectionLost = true;
                         }
@@ -565,8 +563,7 @@ namespace Pr0Drone
         /// </summary>
         public int GetPackagesReceived()
         {
-            int val = Interlocked.Exchange(ref packagesReceived, 0);
-            return val;
+            return Interlocked.Exchange(ref packagesReceived, 0);
         }
 
         /// <summary>
@@ -575,8 +572,7 @@ namespace Pr0Drone
         /// </summary>
         public int GetPackagesSent()
         {
-            int val = Interlocked.Exchange(ref packagesSent, 0);
-            return val;
+            return Interlocked.Exchange(ref packagesSent, 0);
         }
 
 
